@@ -57,11 +57,13 @@ public sealed class LocalModelLocator
 
             // ディレクトリ直下の .gguf のみを対象とする（非再帰）。
             string? found = Directory.EnumerateFiles(directory, "*.gguf", SearchOption.TopDirectoryOnly)
-                .OrderBy(f => new FileInfo(f).Length)
+                .OrderByDescending(f => string.Equals(
+                    Path.GetFileName(f), _options.ModelFileName, StringComparison.OrdinalIgnoreCase))
+                .ThenByDescending(f => new FileInfo(f).Length)
                 .FirstOrDefault();
 
-            // found is the smallest .gguf in this folder because of the ascending length sort; the
-            // first folder with any match wins, even if a later folder holds a larger file.
+            // found is the configured ModelFileName if present, else the largest .gguf in this
+            // folder; the first folder with any match wins, even if a later folder holds a larger file.
             if (found is not null)
             {
                 // 見つかったモデルを共有フォルダへ移送（非致命）。

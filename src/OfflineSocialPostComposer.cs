@@ -178,8 +178,9 @@ public sealed partial class OfflineSocialPostComposer : ISocialPostGenerator
         string result = text;
         foreach (string? term in forbiddenTerms)
         {
-            string? trimmed = term?.Trim();
-            // Terms are trimmed and matched case-sensitively, and blank terms are ignored.
+            string? trimmed = term is null ? null : NormalizeWhitespace(term);
+            // Terms are normalized like the text and matched case-sensitively, and blank terms are
+            // ignored.
             if (string.IsNullOrEmpty(trimmed) || !result.Contains(trimmed, StringComparison.Ordinal))
             {
                 continue;
@@ -202,7 +203,7 @@ public sealed partial class OfflineSocialPostComposer : ISocialPostGenerator
 
         foreach (string? term in forbiddenTerms)
         {
-            string? trimmed = term?.Trim();
+            string? trimmed = term is null ? null : NormalizeWhitespace(term);
             if (!string.IsNullOrEmpty(trimmed) && text.Contains(trimmed, StringComparison.Ordinal))
             {
                 return true;

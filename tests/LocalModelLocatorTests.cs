@@ -20,6 +20,7 @@ public class LocalModelLocatorTests
     {
         using var sandbox = new Sandbox();
         string legacy = Sandbox.WriteFile(sandbox.Legacy, "model.gguf");
+        File.WriteAllText(Sandbox.WriteFile(sandbox.Shared, "larger.gguf"), "a larger stray model");
 
         string? resolved = new LocalModelLocator(sandbox.Options()).Resolve();
 
@@ -32,6 +33,7 @@ public class LocalModelLocatorTests
     {
         using var sandbox = new Sandbox();
         string other = Sandbox.WriteFile(sandbox.Legacy, "other.gguf");
+        File.WriteAllText(Sandbox.WriteFile(sandbox.Legacy, "empty.gguf"), "");
 
         string? resolved = new LocalModelLocator(sandbox.Options()).Resolve();
 
