@@ -104,36 +104,37 @@ public sealed class LocalModelDownloader
             long? total = response.Content.Headers.ContentLength
                           ?? (_options.ModelSizeBytes > 0 ? _options.ModelSizeBytes : 0);
 
+            await using Stream src = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+            // FileShare.None keeps other processes from opening the .part while it is being
+            // written.
+            await using FileStream dst = new(
+                tempPath,
+                FileMode.Create,
+                FileAccess.Write,
+                FileShare.None,
+                bufferSize: 1024 * 1024,
+                useAsync: true);
+
+            byte[] buffer = new byte[1024 * 1024];
+            long read = 0;
+            int n;
+
+            while ((n = await src.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
             {
-                await using Stream src = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-                // FileShare.None keeps other processes from opening the .part while it is being
-                // written.
-                await using FileStream dst = new(
-                    tempPath,
-                    FileMode.Create,
-                    FileAccess.Write,
-                    FileShare.None,
-                    bufferSize: 1024 * 1024,
-                    useAsync: true);
+                await dst.WriteAsync(buffer.AsMemory(0, n), cancellationToken).ConfigureAwait(false);
+                read += n;
 
-                byte[] buffer = new byte[1024 * 1024];
-                long read = 0;
-                int n;
-
-                while ((n = await src.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
+                if (total is > 0)
                 {
-                    await dst.WriteAsync(buffer.AsMemory(0, n), cancellationToken).ConfigureAwait(false);
-                    read += n;
-
-                    if (total is > 0)
-                    {
-                        // Clamped to 1.0 because the header or expected size can be smaller than the
-                        // bytes actually received; e.g. 600 MB read against a 500 MB total reports
-                        // 1.0.
-                        progress?.Report(Math.Min(1.0, (double)read / total.Value));
-                    }
+                    // Clamped to 1.0 because the header or expected size can be smaller than the
+                    // bytes actually received; e.g. 600 MB read against a 500 MB total reports
+                    // 1.0.
+                    progress?.Report(Math.Min(1.0, (double)read / total.Value));
                 }
             }
+
+            // The .part must be flushed and closed before it is hashed and moved.
+            await dst.DisposeAsync().ConfigureAwait(false);
 
             // 整合検証：SHA-256が指定されていればそれで、なければ期待サイズで。
             // どちらも無い場合は「存在する非空ファイル」で良しとする
