@@ -178,16 +178,16 @@ public sealed partial class OfflineSocialPostComposer : ISocialPostGenerator
         string result = text;
         foreach (string? term in forbiddenTerms)
         {
-            string? trimmed = term is null ? null : NormalizeWhitespace(term);
+            string? normalizedTerm = term is null ? null : NormalizeWhitespace(term);
             // Terms are normalized like the text and matched case-sensitively, and blank terms are
             // ignored.
-            if (string.IsNullOrEmpty(trimmed) || !result.Contains(trimmed, StringComparison.Ordinal))
+            if (string.IsNullOrEmpty(normalizedTerm) || !result.Contains(normalizedTerm, StringComparison.Ordinal))
             {
                 continue;
             }
 
             // Each term is applied to the already masked text, in list order.
-            result = result.Replace(trimmed, new string('○', trimmed.Length), StringComparison.Ordinal);
+            result = result.Replace(normalizedTerm, new string('○', normalizedTerm.Length), StringComparison.Ordinal);
             maskedAny = true;
         }
 
@@ -203,8 +203,8 @@ public sealed partial class OfflineSocialPostComposer : ISocialPostGenerator
 
         foreach (string? term in forbiddenTerms)
         {
-            string? trimmed = term is null ? null : NormalizeWhitespace(term);
-            if (!string.IsNullOrEmpty(trimmed) && text.Contains(trimmed, StringComparison.Ordinal))
+            string? normalizedTerm = term is null ? null : NormalizeWhitespace(term);
+            if (!string.IsNullOrEmpty(normalizedTerm) && text.Contains(normalizedTerm, StringComparison.Ordinal))
             {
                 return true;
             }
