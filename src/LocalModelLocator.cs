@@ -206,8 +206,8 @@ public sealed class LocalModelLocator
 
     /// <summary>
     /// 全オフラインアプリで共有するユーザー単位のモデルフォルダ
-    /// （<c>&lt;LocalAppData&gt;/JalrevexFortuneKit/models</c>）。路線F
-    /// （モデルのユーザー領域共有）で Windows でも採用した方針に合わせた既定。
+    /// （<c>&lt;LocalAppData&gt;/JalrevexFortuneKit/models</c>）。モデルの
+    /// ユーザー領域共有として Windows でも採用した方針に合わせた既定。
     /// OSネイティブ配置が必要な場合は、OSレイヤ（各アプリの Program.cs）で
     /// <c>SharedModelsDirectoryOverride</c> を与えて上書きする（製品定数は渡さない）。
     /// </summary>
